@@ -13,9 +13,7 @@ namespace RC_Routes
         {
             Success = 0,
             /// <summary>
-            /// Reached only when no route supplied a gateway and no switch led to a successful add;
-            /// the final success/failure block overwrites returnOut, so the process still exits
-            /// with Failure (50).
+            /// Returned when no 10.176.0.0 route (/13 or /12) supplied a gateway.
             /// </summary>
             GatewayNotDerived = 10,
             ExistingRoutes = 30,
@@ -40,7 +38,7 @@ namespace RC_Routes
         {
             int ArgsSIze = 0;
             bool conflict = true;
-            int returnOut;
+            int returnOut = ( int ) EXIT_CODE.Failure;
             ArgsSIze = Args.Length;
 
             // Must run before GetRoutes and DetectConflict so strNIC_Name is ready when SetRoutes
@@ -151,11 +149,9 @@ namespace RC_Routes
             {
                 if ( Args[0].ToString() == "/u" || Args[0].ToString() == "/v" )
                     Console.WriteLine( "Routes not added. Use the /v switch to receive verbose output." );
-                returnOut = ( int ) EXIT_CODE.Failure;
             }
 
-            // returnOut is always assigned by the success/failure block just above, so any earlier
-            // assignment is overwritten here.
+            // returnOut stays Failure, GatewayNotDerived or InvalidRoutes unless the routes were set.
             Environment.Exit( returnOut );
         }
 
