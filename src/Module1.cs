@@ -169,7 +169,9 @@ namespace RC_Routes
 
         private static bool DetectConflict()
         {
-            // Check for routes that would conflict.
+            // Check for routes that would conflict. The whole table is read even after a conflict,
+            // so that /f still finds the gateway and the routes already in place.
+            bool conflict = false;
             foreach ( string route in vRoutes )
             {
                 Array vRoute = Strings.Split( route, " ", -1, CompareMethod.Binary );
@@ -186,7 +188,7 @@ namespace RC_Routes
                     // These will trigger a failure.
                     // 10.184.0.0/13 and 10.216.0.0/13
                     vOutput.Add( "Found a possible conflicting route: " + route );
-                    return true;
+                    conflict = true;
                 }
                 if ( Conversions.ToInteger( vIpAddr.GetValue( 0 ) ) == 10 && Conversions.ToInteger( vSubnet.GetValue( 1 ) ) == 240 &&
                     Conversions.ToInteger( vIpAddr.GetValue( 1 ) ) == 208 )
@@ -200,7 +202,7 @@ namespace RC_Routes
                     // These will trigger a failure also.
                     // 10.160.0.0/11 and 10.192.0.0/11
                     vOutput.Add( "Found a possible conflicting route: " + route );
-                    return true;
+                    conflict = true;
                 }
                 if ( Conversions.ToInteger( vIpAddr.GetValue( 0 ) ) == 10 && Conversions.ToInteger( vSubnet.GetValue( 1 ) ) == 192 &&
                    ( Conversions.ToInteger( vIpAddr.GetValue( 1 ) ) == 128 || Conversions.ToInteger( vIpAddr.GetValue( 1 ) ) == 192 ) )
@@ -208,20 +210,20 @@ namespace RC_Routes
                     // These will trigger a failure because they contain the 10.176.0.0/12 or 10.208.0.0/12 block.
                     // 10.128.0.0/10 and 10.192.0.0/10
                     vOutput.Add( "Found a possible conflicting route: " + route );
-                    return true;
+                    conflict = true;
                 }
                 if ( Conversions.ToInteger( vIpAddr.GetValue( 0 ) ) == 10 && Conversions.ToInteger( vSubnet.GetValue( 1 ) ) == 128 &&
                    Conversions.ToInteger( vIpAddr.GetValue( 1 ) ) == 128 )
                 {
                     // This will trigger a failure because 10.128.0.0/9 contains both blocks.
                     vOutput.Add( "Found a possible conflicting route: " + route );
-                    return true;
+                    conflict = true;
                 }
                 if ( Conversions.ToInteger( vIpAddr.GetValue( 0 ) ) == 10 && Conversions.ToInteger( vSubnet.GetValue( 1 ) ) == 0 )
                 {
                     // This will trigger a failure because they are part of the 10.0.0.0/8 CIDR block.
                     vOutput.Add( "Found a possible conflicting route: " + route );
-                    return true;
+                    conflict = true;
                 }
                 if ( Conversions.ToInteger( vIpAddr.GetValue( 0 ) ) == 10 && Conversions.ToInteger( vIpAddr.GetValue( 1 ) ) == 176 &&
                     Conversions.ToInteger( vSubnet.GetValue( 1 ) ) == 248 )
@@ -240,7 +242,7 @@ namespace RC_Routes
                     is13 = false;
                 }
             }
-            return false;
+            return conflict;
         }
 
         private static object SetRoutes()
