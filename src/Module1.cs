@@ -269,8 +269,7 @@ namespace RC_Routes
                     proc.Arguments = " int ipv4 add route 10.176.0.0/12 \"" + nicName + "\" " + Gateway;
                     proc.CreateNoWindow = true;
                     proc.UseShellExecute = false;
-                    System.Diagnostics.Process exec = new System.Diagnostics.Process();
-                    exec = System.Diagnostics.Process.Start( proc );
+                    System.Diagnostics.Process exec = System.Diagnostics.Process.Start( proc );
                     exec.WaitForExit();
                     if ( exec.ExitCode != 0 )
                     {
@@ -294,8 +293,7 @@ namespace RC_Routes
                     proc.Arguments = " int ipv4 add route 10.208.0.0/12 \"" + nicName + "\" " + Gateway;
                     proc.CreateNoWindow = true;
                     proc.UseShellExecute = false;
-                    System.Diagnostics.Process exec = new System.Diagnostics.Process();
-                    exec = System.Diagnostics.Process.Start( proc );
+                    System.Diagnostics.Process exec = System.Diagnostics.Process.Start( proc );
                     exec.WaitForExit();
                     if ( exec.ExitCode != 0 )
                     {
@@ -321,8 +319,7 @@ namespace RC_Routes
                     proc.Arguments = " add -p 10.176.0.0 MASK 255.240.0.0 " + Gateway;
                     proc.CreateNoWindow = true;
                     proc.UseShellExecute = false;
-                    System.Diagnostics.Process exec = new System.Diagnostics.Process();
-                    exec = System.Diagnostics.Process.Start( proc );
+                    System.Diagnostics.Process exec = System.Diagnostics.Process.Start( proc );
                     exec.WaitForExit();
                     if ( exec.ExitCode != 0 )
                     {
@@ -344,8 +341,7 @@ namespace RC_Routes
                     proc.Arguments = " add -p 10.208.0.0 MASK 255.240.0.0 " + Gateway;
                     proc.CreateNoWindow = true;
                     proc.UseShellExecute = false;
-                    System.Diagnostics.Process exec = new System.Diagnostics.Process();
-                    exec = System.Diagnostics.Process.Start( proc );
+                    System.Diagnostics.Process exec = System.Diagnostics.Process.Start( proc );
                     exec.WaitForExit();
                     if ( exec.ExitCode != 0 )
                     {
@@ -379,11 +375,9 @@ namespace RC_Routes
                     proc.Arguments = " /c route delete " + Strings.Trim( objRoute["Destination"].ToString() ) + " MASK 255.248.0.0";
                     proc.CreateNoWindow = true;
                     proc.UseShellExecute = false;
-                    System.Diagnostics.Process exec = new System.Diagnostics.Process();
                     // Not waited on and the exit code is never read, so the method returns true
                     // whether or not the delete succeeded.
-                    exec = System.Diagnostics.Process.Start( proc );
-                    exec = null;
+                    System.Diagnostics.Process.Start( proc );
 #pragma warning restore CA1416
                 }
             }
@@ -408,8 +402,7 @@ namespace RC_Routes
             proc.CreateNoWindow = true;
             proc.UseShellExecute = false;
             proc.RedirectStandardOutput = true;
-            System.Diagnostics.Process exec = new System.Diagnostics.Process();
-            exec = System.Diagnostics.Process.Start( proc );
+            System.Diagnostics.Process exec = System.Diagnostics.Process.Start( proc );
 
             // Get the output from route print and parse it for relevant information
             string outIpconfig = exec.StandardOutput.ReadToEnd();
