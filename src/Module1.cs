@@ -36,10 +36,8 @@ namespace RC_Routes
         [STAThread()]
         public static void Main(string[] Args)
         {
-            int ArgsSIze = 0;
             bool conflict = true;
             int returnOut = ( int ) EXIT_CODE.Failure;
-            ArgsSIze = Args.Length;
 
             // Must run before GetRoutes and DetectConflict so strNIC_Name is ready when SetRoutes
             // builds the netsh arguments; an empty name still reaches netsh as "".
@@ -58,7 +56,7 @@ namespace RC_Routes
             }
 
             // Validate arguments
-            if ( ArgsSIze > 1 )
+            if ( Args.Length > 1 )
             {
                 Console.WriteLine( "Only one argument can be used. Options are:" );
                 Console.WriteLine( "     /u Display general output" );
@@ -68,7 +66,7 @@ namespace RC_Routes
                 Environment.Exit( ( int ) EXIT_CODE.InvalidArguments );
             }
 
-            if ( ArgsSIze > 0 && Args[0] != "/u" && Args[0] != "/f" && Args[0] != "/v" && Args[0] != "/a" )
+            if ( Args.Length > 0 && Args[0] != "/u" && Args[0] != "/f" && Args[0] != "/v" && Args[0] != "/a" )
             {
                 Console.WriteLine( "Invalid argument used. Options are:" );
                 Console.WriteLine( "     /u Display general output" );
