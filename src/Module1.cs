@@ -93,11 +93,11 @@ namespace RC_Routes
                         Console.WriteLine( "Route 10.176.0.0/12 already in place." );
                     if ( isNew )
                         Console.WriteLine( "Route 10.208.0.0/12 already in place." );
-                    success = Conversions.ToBoolean( SetRoutes() );
+                    success = SetRoutes();
                 }
                 else if ( Gateway != "" && is13 )
                 {
-                    success = Conversions.ToBoolean( SetRoutes() );
+                    success = SetRoutes();
                 }
                 else
                 {
@@ -243,7 +243,7 @@ namespace RC_Routes
             return conflict;
         }
 
-        private static object SetRoutes()
+        private static bool SetRoutes()
         {
             // Add routes to the route table.
             System.Net.IPAddress gatewayAddress;
