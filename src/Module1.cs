@@ -160,8 +160,8 @@ namespace RC_Routes
                 "Select * From Win32_IP4PersistedRouteTable" );
             foreach ( ManagementObject objRoute in objSearcher.Get() )
             {
-                if ( Conversions.ToBoolean( Operators.NotObject( Operators.CompareObjectEqual( objRoute["NextHop"], "0.0.0.0", false ) ) ) )
-                    vRoutes.Add( Operators.ConcatenateObject( Operators.ConcatenateObject( Operators.ConcatenateObject( Operators.ConcatenateObject( objRoute["Destination"], " " ), objRoute["Mask"] ), " " ), objRoute["NextHop"] ) );
+                if ( ( string ) objRoute["NextHop"] != "0.0.0.0" )
+                    vRoutes.Add( objRoute["Destination"] + " " + objRoute["Mask"] + " " + objRoute["NextHop"] );
             }
         }
 
@@ -427,7 +427,7 @@ namespace RC_Routes
                 // fourth one is kept.
                 foreach (string word in vAdapterList )
                 {
-                    if ( Operators.CompareString( word, "", false ) != 0 )
+                    if ( word != "" )
                     {
                         indx = checked( indx + 1 );
                         // Array of words from the matching line, 4th item is the IP address.
@@ -460,7 +460,7 @@ namespace RC_Routes
 
                 // Stops at the first adapter that yields a name. The inner break only leaves the
                 // address loop.
-                if (Operators.CompareString( strNIC_Name, "", false ) != 0 )
+                if ( strNIC_Name != "" )
                 {
                     break;
                 }
