@@ -391,7 +391,7 @@ namespace RC_Routes
         {
             // Unfortunately route print is the only reliable way to tie IP's to interface names.
             // We'll use a function to get us the Wired interface name to add a route.
-            Array vAdapterList = default;
+            Array vWordList = default;
             bool match;
 
             // Create the process to run route print.
@@ -403,9 +403,9 @@ namespace RC_Routes
             System.Diagnostics.Process exec = System.Diagnostics.Process.Start( proc );
 
             // Get the output from route print and parse it for relevant information
-            string outIpconfig = exec.StandardOutput.ReadToEnd();
+            string outRoutePrint = exec.StandardOutput.ReadToEnd();
             exec = null;
-            Array vPrintList = Strings.Split( outIpconfig, "\r\n", -1, CompareMethod.Binary );
+            Array vPrintList = Strings.Split( outRoutePrint, "\r\n", -1, CompareMethod.Binary );
 
             string strIPAddress = "";
             match = false;
@@ -413,7 +413,7 @@ namespace RC_Routes
             {
                 if ( Strings.InStr(strTest, "10.176." , CompareMethod.Binary) != 0 )
                 {
-                    vAdapterList = Strings.Split( strTest, " ", -1, CompareMethod.Binary );
+                    vWordList = Strings.Split( strTest, " ", -1, CompareMethod.Binary );
                     match = true;
                     break;
                 }
@@ -425,7 +425,7 @@ namespace RC_Routes
             {
                 // If the line has more than four fields, the loop keeps counting, but only the
                 // fourth one is kept.
-                foreach (string word in vAdapterList )
+                foreach (string word in vWordList )
                 {
                     if ( word != "" )
                     {
